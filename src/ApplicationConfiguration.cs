@@ -7,6 +7,8 @@ static class ApplicationConfiguration
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         // Set before any form is created, because these settings only take effect then.
+#if NETCOREAPP3_0_OR_GREATER
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }

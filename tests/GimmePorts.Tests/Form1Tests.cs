@@ -1,0 +1,142 @@
+using gimmeports_gui;
+using Mono.Nat;
+using System.Diagnostics;
+using Xunit;
+
+// Form1 and RegisteredProcess share static state, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GimmePorts.Tests
+{
+    /// <summary>
+    /// The jobs, through a Form1 made as GimmePorts.Main makes it, with RouterDouble as the router
+    /// </summary>
+    public class Form1Tests : IDisposable
+    {
+        private readonly Form1 form;
+        private readonly RouterDouble router = new();
+
+        public Form1Tests()
+        {
+            // Each test starts with no saved config, no router and no mappings.
+            string configHome = Path.Combine(Path.GetTempPath(), "gimmeports-tests");
+            if (Directory.Exists(configHome))
+            {
+                Directory.Delete(configHome, true);
+            }
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+            Form1.device = null;
+            Form1.tcpMappings.Clear();
+            Form1.udpMappings.Clear();
+            form = new();
+        }
+
+        public void Dispose()
+        {
+            form.Dispose();
+        }
+
+        /// <summary>
+        /// Shows the form, which starts router discovery. Discovery runs for good, so it starts outside
+        /// xunit's context, which would wait for it.
+        /// </summary>
+        private void Show()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            form.Show();
+        }
+
+        /// <summary>
+        /// The test's own process, unwatched, holding one TCP and one UDP port
+        /// </summary>
+        private static RegisteredProcess Own(int tcpPort, int udpPort)
+        {
+            return new(Process.GetCurrentProcess(), "own", false, new() { tcpPort }, new() { udpPort }, new());
+        }
+
+        [Fact]
+        public void StartOpensBothListsWithTheirColumnsAndGroups()
+        {
+            Show();
+            Assert.Equal(new[] { "PID", "Name", "Path" }, form.AppList.Columns.Cast<ColumnHeader>().Select(column => column.Text));
+            Assert.Equal(new[] { form.WatchedGroup, form.IgnoredGroup }, form.AppList.Groups.Cast<ListViewGroup>());
+            Assert.Equal(new[] { "Port", "Protocol", "PID", "Remaining (s)", "Path" }, form.PortMappingsList.Columns.Cast<ColumnHeader>().Select(column => column.Text));
+            Assert.Equal(new[] { form.TCPGroup, form.UDPGroup }, form.PortMappingsList.Groups.Cast<ListViewGroup>());
+            Assert.Equal(new Config().ClientSize, form.ClientSize);
+        }
+
+        [Fact]
+        public void ClosingSavesTheSettingsAndTheNextStartLoadsThem()
+        {
+            Show();
+            form.ClientSize = new(800, 300);
+            form.config.TCPBlacklist.Add(50001);
+            form.config.UDPBlacklist.Add(50002);
+            form.config.ProcessPathsToPersist.Add("/kept/app");
+            form.config.AutoTrack = true;
+            form.Close();
+
+            using Form1 next = new();
+            Assert.Equal(new Size(800, 300), next.ClientSize);
+            Assert.Equal(new[] { 50001 }, next.config.TCPBlacklist);
+            Assert.Equal(new[] { 50002 }, next.config.UDPBlacklist);
+            Assert.Equal(new[] { "/kept/app" }, next.config.ProcessPathsToPersist);
+            Assert.True(next.config.AutoTrack);
+        }
+
+        [Fact]
+        public void TheRouterFoundBecomesTheDeviceAndThePortsThatWaitedAreMapped()
+        {
+            Show();
+            RegisteredProcess own = Own(50001, 50002);
+            own.Watched = true;
+            Assert.Equal(Color.Gray, own.TCPListViews[50001].BackColor);
+
+            form.DeviceFound(null, new DeviceEventArgs(router));
+            Application.DoEvents();
+            Assert.Same(router, Form1.device);
+            Assert.Equal(new[] { "Tcp 50001", "Udp 50002" }, router.Created);
+        }
+
+        [Fact]
+        public void WatchingMapsThePortsAndUnwatchingDeletesThem()
+        {
+            Form1.device = router;
+            RegisteredProcess own = Own(50001, 50002);
+
+            own.Watched = true;
+            Assert.Equal(new[] { "Tcp 50001", "Udp 50002" }, router.Created);
+            ListViewItem tcpRow = own.TCPListViews[50001];
+            ListViewItem udpRow = own.UDPListViews[50002];
+            Assert.Same(form.TCPGroup, tcpRow.Group);
+            Assert.Same(form.UDPGroup, udpRow.Group);
+            Assert.Equal(new[] { tcpRow, udpRow }, form.PortMappingsList.Items.Cast<ListViewItem>());
+            Assert.All(new[] { tcpRow, udpRow }, row => Assert.Equal(Color.Green, row.BackColor));
+
+            own.Watched = false;
+            Assert.Equal(new[] { "Tcp 50001", "Udp 50002" }, router.Deleted);
+            Assert.Empty(form.PortMappingsList.Items);
+        }
+
+        [Fact]
+        public void ARefusedMappingIsRedAndRetriedAndAFailedDeletionIsDarkOrange()
+        {
+            Form1.device = router;
+            router.Refuse = true;
+            RegisteredProcess own = Own(50001, 50002);
+
+            own.Watched = true;
+            Assert.Equal(Color.Red, own.TCPListViews[50001].BackColor);
+            Assert.False(Form1.tcpMappings.ContainsKey(50001));
+
+            router.Refuse = false;
+            own.Dirty = true;
+            Assert.Equal(Color.Green, own.TCPListViews[50001].BackColor);
+
+            router.Refuse = true;
+            Assert.False(own.DeregisterTCP(50001));
+            Assert.Equal(Color.DarkOrange, own.TCPListViews[50001].BackColor);
+            Assert.True(Form1.tcpMappings.ContainsKey(50001));
+        }
+    }
+}
