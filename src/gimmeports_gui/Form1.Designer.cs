@@ -44,12 +44,14 @@ namespace gimmeports_gui
             RemainingHeader = new ColumnHeader();
             MappingPathHeader = new ColumnHeader();
             ProcessIcons = new ImageList(components);
+            RefreshTimer = new System.Windows.Forms.Timer(components);
             SuspendLayout();
             // 
             // AppList
             // 
             AppList.Columns.AddRange(new ColumnHeader[] { PIDHeader, NameHeader, PathHeader });
             AppList.Dock = DockStyle.Left;
+            AppList.DoubleClick += AppList_DoubleClick;
             AppList.FullRowSelect = true;
             AppList.Groups.AddRange(new ListViewGroup[] { WatchedGroup, IgnoredGroup });
             AppList.Name = "AppList";
@@ -104,6 +106,11 @@ namespace gimmeports_gui
             ProcessIcons.ColorDepth = ColorDepth.Depth32Bit;
             ProcessIcons.ImageSize = new Size(16, 16);
             // 
+            // RefreshTimer
+            // 
+            RefreshTimer.Interval = 5000;
+            RefreshTimer.Tick += RefreshTimer_Tick;
+            // 
             // Form1
             // 
             AutoScaleDimensions = new SizeF(7F, 15F);
@@ -135,5 +142,6 @@ namespace gimmeports_gui
         private ColumnHeader RemainingHeader;
         private ColumnHeader MappingPathHeader;
         public ImageList ProcessIcons;
+        private System.Windows.Forms.Timer RefreshTimer;
     }
 }

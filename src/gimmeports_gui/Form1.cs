@@ -1,4 +1,6 @@
 using Mono.Nat;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Text.Json;
 
 namespace gimmeports_gui
@@ -18,6 +20,7 @@ namespace gimmeports_gui
         public int defaultTTL = 3600;   // Lease of a mapping, in seconds
         public Dictionary<int, int> tcpPortsToPIDs = new();    // Owner of each TCP port
         public HashSet<RegisteredProcess> monitoredProcesses = new();   // The watched processes
+        public Dictionary<int, RegisteredProcess> processes = new();    // Every process listed, by PID
         /// <summary>
         /// Where the config is kept between runs, in the user's application-data folder
         /// </summary>
@@ -36,6 +39,8 @@ namespace gimmeports_gui
         {
             NatUtility.DeviceFound += DeviceFound;
             NatUtility.StartDiscovery();
+            RefreshTimer_Tick(sender, e);
+            RefreshTimer.Start();
         }
 
         /// <summary>
@@ -56,6 +61,118 @@ namespace gimmeports_gui
                     }
                 }
             }));
+        }
+
+        /// <summary>
+        /// Hands each port that netstat lists as listening to the process that owns it, or to the
+        /// watched process that started that one. Takes back the ports no longer listed, and drops
+        /// the processes that have exited.
+        /// </summary>
+        internal void RefreshTimer_Tick(object sender, EventArgs e)
+        {
+            List<RegisteredProcess> parents = monitoredProcesses.ToList();
+            foreach (RegisteredProcess parent in parents)
+            {
+                parent.PopulateChildren();
+            }
+            HashSet<(RegisteredProcess, string, int)> seen = new();
+            using Process netstat = Process.Start(new ProcessStartInfo("netstat", "-ano") { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true });
+            string? line;
+            while ((line = netstat.StandardOutput.ReadLine()) is not null)
+            {
+                // Proto, Local Address, Foreign Address, State (TCP only), PID
+                string[] fields = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if ((fields.Length == 5 && fields[0] == "TCP" && fields[3] == "LISTENING") || (fields.Length == 4 && fields[0] == "UDP"))
+                {
+                    int pid = int.Parse(fields[fields.Length - 1]);
+                    int port = int.Parse(fields[1].Substring(fields[1].LastIndexOf(':') + 1));
+                    RegisteredProcess? owner = parents.FirstOrDefault(parent => parent.children.Contains(pid)) ?? processes.GetValueOrDefault(pid) ?? Register(pid);
+                    if (owner is not null && seen.Add((owner, fields[0], port)))
+                    {
+                        if (fields[0] == "TCP")
+                        {
+                            owner.AddTCP(port);
+                        }
+                        else
+                        {
+                            owner.AddUDP(port);
+                        }
+                    }
+                }
+            }
+            foreach (RegisteredProcess registered in processes.Values.ToList())
+            {
+                foreach (int port in registered.GetTCP().Where(port => !seen.Contains((registered, "TCP", port))))
+                {
+                    registered.DelTCP(port);
+                }
+                foreach (int port in registered.GetUDP().Where(port => !seen.Contains((registered, "UDP", port))))
+                {
+                    registered.DelUDP(port);
+                }
+                if (registered.process.HasExited)
+                {
+                    // Its path stays in ProcessPathsToPersist, so it is watched again when it next opens a port.
+                    registered.Watched = false;
+                    AppList.Items.Remove(registered.appListItem);
+                    processes.Remove(registered.process.Id);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Lists a process that holds a port, watched when Auto Track is on or its path was kept
+        /// </summary>
+        /// <returns> The process, or null when it ended after netstat listed it</returns>
+        private RegisteredProcess? Register(int pid)
+        {
+            try
+            {
+                Process process = Process.GetProcessById(pid);
+                string path = process.ProcessName;
+                try
+                {
+                    path = process.MainModule.FileName;
+                }
+                catch (Win32Exception)
+                {
+                    // Another user's or a protected process: its name stands for its path.
+                }
+                if (File.Exists(path) && !ProcessIcons.Images.ContainsKey(path))
+                {
+                    ProcessIcons.Images.Add(path, Icon.ExtractAssociatedIcon(path));
+                }
+                ListViewItem item = new(new string[] { pid.ToString(), process.ProcessName, path }) { ImageKey = path };
+                AppList.Items.Add(item);
+                RegisteredProcess registered = new(process, path, config.AutoTrack || config.ProcessPathsToPersist.Contains(path), new(), new(), item);
+                processes.Add(pid, registered);
+                ResizeColumnHeaders(AppList);
+                return registered;
+            }
+            catch (Exception exception) when (exception is ArgumentException or InvalidOperationException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Watches or unwatches the applications of the selected rows, and keeps the paths of the watched ones
+        /// </summary>
+        internal void AppList_DoubleClick(object sender, EventArgs e)
+        {
+            foreach (ListViewItem item in AppList.SelectedItems)
+            {
+                RegisteredProcess registered = processes[int.Parse(item.Text)];
+                registered.Watched = !registered.Watched;
+                if (registered.Watched)
+                {
+                    config.ProcessPathsToPersist.Add(registered.path);
+                }
+                else
+                {
+                    config.ProcessPathsToPersist.Remove(registered.path);
+                }
+            }
         }
 
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)

@@ -1,6 +1,8 @@
 using gimmeports_gui;
 using Mono.Nat;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 // Form1 and RegisteredProcess share static state, so the tests run one at a time.
@@ -52,6 +54,32 @@ namespace GimmePorts.Tests
         private static RegisteredProcess Own(int tcpPort, int udpPort)
         {
             return new(Process.GetCurrentProcess(), "own", false, new() { tcpPort }, new() { udpPort }, new());
+        }
+
+        /// <summary>
+        /// A TCP port of the test's own process, listening
+        /// </summary>
+        private static TcpListener Listen(out int port)
+        {
+            TcpListener listener = new(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            return listener;
+        }
+
+        /// <summary>
+        /// Starts a child process that listens on a TCP port of its own, and waits until it does
+        /// </summary>
+        private static Process StartListener(out int port)
+        {
+            Process child = Process.Start(new ProcessStartInfo("python3", "-c \"import socket, sys; s = socket.socket(); s.bind(('127.0.0.1', 0)); s.listen(); print(s.getsockname()[1], flush=True); sys.stdin.read()\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+            port = int.Parse(child.StandardOutput.ReadLine());
+            return child;
+        }
+
+        private void Refresh()
+        {
+            form.RefreshTimer_Tick(form, EventArgs.Empty);
         }
 
         [Fact]
@@ -137,6 +165,75 @@ namespace GimmePorts.Tests
             Assert.False(own.DeregisterTCP(50001));
             Assert.Equal(Color.DarkOrange, own.TCPListViews[50001].BackColor);
             Assert.True(Form1.tcpMappings.ContainsKey(50001));
+        }
+
+        [Fact]
+        public void AProcessThatOpensPortsIsListedHoldingThem()
+        {
+            TcpListener tcp = Listen(out int tcpPort);
+            using UdpClient udp = new(new IPEndPoint(IPAddress.Loopback, 0));
+            Refresh();
+            tcp.Stop();
+            RegisteredProcess own = form.processes[Process.GetCurrentProcess().Id];
+            Assert.Contains(own.appListItem, form.AppList.Items.Cast<ListViewItem>());
+            Assert.Same(form.IgnoredGroup, own.appListItem.Group);
+            Assert.Contains(tcpPort, own.GetTCP());
+            Assert.Contains(((IPEndPoint)udp.Client.LocalEndPoint).Port, own.GetUDP());
+        }
+
+        [Fact]
+        public void AWatchedApplicationsNewPortIsMappedItsClosedPortDeletedAndAnExitedApplicationLeaves()
+        {
+            Show();
+            Form1.device = router;
+            TcpListener first = Listen(out int firstPort);
+            Process other = StartListener(out _);
+            Refresh();
+            RegisteredProcess own = form.processes[Process.GetCurrentProcess().Id];
+            own.appListItem.Selected = true;
+            form.AppList_DoubleClick(form, EventArgs.Empty);
+            Assert.True(own.Watched);
+            Assert.Contains(own.path, form.config.ProcessPathsToPersist);
+
+            TcpListener second = Listen(out int secondPort);
+            first.Stop();
+            other.Kill();
+            other.WaitForExit();
+            Refresh();
+            second.Stop();
+            Assert.Contains($"Tcp {secondPort}", router.Created);
+            Assert.Contains($"Tcp {firstPort}", router.Deleted);
+            Assert.Contains(secondPort, own.TCPListViews.Keys);
+            Assert.DoesNotContain(firstPort, own.TCPListViews.Keys);
+            Assert.False(form.processes.ContainsKey(other.Id));
+        }
+
+        [Fact]
+        public void APortOfAChildProcessIsMappedAsItsWatchedParents()
+        {
+            Form1.device = router;
+            TcpListener listener = Listen(out _);
+            Refresh();
+            RegisteredProcess own = form.processes[Process.GetCurrentProcess().Id];
+            own.Watched = true;
+
+            Process child = StartListener(out int childPort);
+            Refresh();
+            child.Kill();
+            listener.Stop();
+            Assert.Contains($"Tcp {childPort}", router.Created);
+            Assert.Equal(own.process.Id.ToString(), own.TCPListViews[childPort].SubItems[2].Text);
+            Assert.False(form.processes.ContainsKey(child.Id));
+        }
+
+        [Fact]
+        public void AnApplicationWhosePathWasKeptIsWatchedWhenFirstListed()
+        {
+            form.config.ProcessPathsToPersist.Add(Process.GetCurrentProcess().MainModule.FileName);
+            TcpListener listener = Listen(out _);
+            Refresh();
+            listener.Stop();
+            Assert.True(form.processes[Process.GetCurrentProcess().Id].Watched);
         }
     }
 }
