@@ -35,9 +35,8 @@ namespace gimmeports_gui
                         // non-numeric cell throws here.
                         return int.Parse(lviX.SubItems[Column].Text) - int.Parse(lviY.SubItems[Column].Text);
                     }
-                    // Text columns compare y before x, so under Ascending they come out in reverse
-                    // alphabetical order, the opposite of column 0.
-                    return string.Compare(lviY.SubItems[Column].Text, lviX.SubItems[Column].Text);
+                    // Text columns compare alphabetically, in the same direction as column 0.
+                    return string.Compare(lviX.SubItems[Column].Text, lviY.SubItems[Column].Text);
                 }
                 else
                 {
@@ -45,7 +44,7 @@ namespace gimmeports_gui
                     {
                         return int.Parse(lviY.SubItems[Column].Text) - int.Parse(lviX.SubItems[Column].Text);
                     }
-                    return string.Compare(lviX.SubItems[Column].Text, lviY.SubItems[Column].Text);
+                    return string.Compare(lviY.SubItems[Column].Text, lviX.SubItems[Column].Text);
                 }
             }
             return 0;
