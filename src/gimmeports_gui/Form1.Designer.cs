@@ -45,12 +45,17 @@ namespace gimmeports_gui
             MappingPathHeader = new ColumnHeader();
             ProcessIcons = new ImageList(components);
             RefreshTimer = new System.Windows.Forms.Timer(components);
+            OptionsPanel = new FlowLayoutPanel();
+            AutoTrackBox = new CheckBox();
+            DoNotAutoRouteBox = new CheckBox();
+            OptionsPanel.SuspendLayout();
             SuspendLayout();
             // 
             // AppList
             // 
             AppList.Columns.AddRange(new ColumnHeader[] { PIDHeader, NameHeader, PathHeader });
             AppList.Dock = DockStyle.Left;
+            AppList.ColumnClick += List_ColumnClick;
             AppList.DoubleClick += AppList_DoubleClick;
             AppList.FullRowSelect = true;
             AppList.Groups.AddRange(new ListViewGroup[] { WatchedGroup, IgnoredGroup });
@@ -74,6 +79,8 @@ namespace gimmeports_gui
             // PortMappingsList
             // 
             PortMappingsList.Columns.AddRange(new ColumnHeader[] { PortHeader, ProtocolHeader, MappingPIDHeader, RemainingHeader, MappingPathHeader });
+            PortMappingsList.ColumnClick += List_ColumnClick;
+            PortMappingsList.DoubleClick += PortMappingsList_DoubleClick;
             PortMappingsList.Dock = DockStyle.Fill;
             PortMappingsList.FullRowSelect = true;
             PortMappingsList.Groups.AddRange(new ListViewGroup[] { TCPGroup, UDPGroup });
@@ -111,6 +118,28 @@ namespace gimmeports_gui
             RefreshTimer.Interval = 5000;
             RefreshTimer.Tick += RefreshTimer_Tick;
             // 
+            // OptionsPanel
+            // 
+            OptionsPanel.AutoSize = true;
+            OptionsPanel.Controls.Add(AutoTrackBox);
+            OptionsPanel.Controls.Add(DoNotAutoRouteBox);
+            OptionsPanel.Dock = DockStyle.Top;
+            OptionsPanel.Name = "OptionsPanel";
+            // 
+            // AutoTrackBox
+            // 
+            AutoTrackBox.AutoSize = true;
+            AutoTrackBox.Name = "AutoTrackBox";
+            AutoTrackBox.Text = "Auto Track";
+            AutoTrackBox.CheckedChanged += AutoTrackBox_CheckedChanged;
+            // 
+            // DoNotAutoRouteBox
+            // 
+            DoNotAutoRouteBox.AutoSize = true;
+            DoNotAutoRouteBox.Name = "DoNotAutoRouteBox";
+            DoNotAutoRouteBox.Text = "Do Not Auto Route";
+            DoNotAutoRouteBox.CheckedChanged += DoNotAutoRouteBox_CheckedChanged;
+            // 
             // Form1
             // 
             AutoScaleDimensions = new SizeF(7F, 15F);
@@ -118,11 +147,15 @@ namespace gimmeports_gui
             ClientSize = new Size(1024, 480);
             Controls.Add(PortMappingsList);
             Controls.Add(AppList);
+            Controls.Add(OptionsPanel);
             Name = "Form1";
             Text = "GimmePorts";
             FormClosing += Form1_FormClosing;
             Load += Form1_Load;
+            OptionsPanel.ResumeLayout(false);
+            OptionsPanel.PerformLayout();
             ResumeLayout(false);
+            PerformLayout();
         }
 
         #endregion
@@ -143,5 +176,8 @@ namespace gimmeports_gui
         private ColumnHeader MappingPathHeader;
         public ImageList ProcessIcons;
         private System.Windows.Forms.Timer RefreshTimer;
+        private FlowLayoutPanel OptionsPanel;
+        public CheckBox AutoTrackBox;
+        public CheckBox DoNotAutoRouteBox;
     }
 }

@@ -33,6 +33,8 @@ namespace gimmeports_gui
             config = File.Exists(configPath) ? JsonSerializer.Deserialize<Config>(File.ReadAllText(configPath))! : new();
             InitializeComponent();
             ClientSize = config.ClientSize;
+            AutoTrackBox.Checked = config.AutoTrack;
+            DoNotAutoRouteBox.Checked = config.DoNotAutoRoute;
         }
 
         private void Form1_Load(object sender, EventArgs e)
@@ -118,6 +120,29 @@ namespace gimmeports_gui
                     processes.Remove(registered.process.Id);
                 }
             }
+            foreach (RegisteredProcess monitored in monitoredProcesses)
+            {
+                UpdateLeases(monitored.TCPListViews, tcpMappings, monitored.RegisterTCP);
+                UpdateLeases(monitored.UDPListViews, udpMappings, monitored.RegisterUDP);
+            }
+        }
+
+        /// <summary>
+        /// Shows the seconds left on the mapping of each row, and renews a mapping that would expire
+        /// before the next refresh
+        /// </summary>
+        private void UpdateLeases(Dictionary<int, ListViewItem> rows, Dictionary<int, Mapping> mappings, Func<int, bool> register)
+        {
+            foreach (KeyValuePair<int, ListViewItem> row in rows)
+            {
+                if (mappings.TryGetValue(row.Key, out Mapping expiring) && expiring.Expiration < DateTime.Now.AddMilliseconds(RefreshTimer.Interval))
+                {
+                    mappings.Remove(row.Key);
+                    register(row.Key);
+                }
+                Mapping? mapping = mappings.GetValueOrDefault(row.Key);
+                row.Value.SubItems[3].Text = mapping is not null ? (mapping.Expiration - DateTime.Now).TotalSeconds.ToString() : "N/A";
+            }
         }
 
         /// <summary>
@@ -173,6 +198,58 @@ namespace gimmeports_gui
                     config.ProcessPathsToPersist.Remove(registered.path);
                 }
             }
+        }
+
+        /// <summary>
+        /// Blacklists the ports of the selected rows, deleting their mappings on the router, or
+        /// allows them again, so that they are mapped again
+        /// </summary>
+        internal void PortMappingsList_DoubleClick(object sender, EventArgs e)
+        {
+            foreach (ListViewItem item in PortMappingsList.SelectedItems)
+            {
+                int port = int.Parse(item.SubItems[0].Text);
+                RegisteredProcess registered = processes[int.Parse(item.SubItems[2].Text)];
+                bool tcp = item.SubItems[1].Text == "TCP";
+                HashSet<int> blacklist = tcp ? config.TCPBlacklist : config.UDPBlacklist;
+                if (!blacklist.Remove(port))
+                {
+                    blacklist.Add(port);
+                    if (tcp)
+                    {
+                        registered.DeregisterTCP(port);
+                    }
+                    else
+                    {
+                        registered.DeregisterUDP(port);
+                    }
+                }
+                registered.Dirty = true;
+            }
+        }
+
+        /// <summary>
+        /// Sorts the list by the clicked column: ascending, or the other way when it is sorted by that
+        /// column already
+        /// </summary>
+        internal void List_ColumnClick(object sender, ColumnClickEventArgs e)
+        {
+            ListView list = (ListView)sender;
+            ListViewItemComparer comparer = list.ListViewItemSorter as ListViewItemComparer ?? new();
+            comparer.Sorting = comparer.Column == e.Column && comparer.Sorting is SortOrder.Ascending ? SortOrder.Descending : SortOrder.Ascending;
+            comparer.Column = e.Column;
+            list.ListViewItemSorter = comparer;
+            list.Sort();
+        }
+
+        private void AutoTrackBox_CheckedChanged(object sender, EventArgs e)
+        {
+            config.AutoTrack = AutoTrackBox.Checked;
+        }
+
+        private void DoNotAutoRouteBox_CheckedChanged(object sender, EventArgs e)
+        {
+            config.DoNotAutoRoute = DoNotAutoRouteBox.Checked;
         }
 
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)

@@ -91,6 +91,7 @@ namespace GimmePorts.Tests
             Assert.Equal(new[] { "Port", "Protocol", "PID", "Remaining (s)", "Path" }, form.PortMappingsList.Columns.Cast<ColumnHeader>().Select(column => column.Text));
             Assert.Equal(new[] { form.TCPGroup, form.UDPGroup }, form.PortMappingsList.Groups.Cast<ListViewGroup>());
             Assert.Equal(new Config().ClientSize, form.ClientSize);
+            Assert.Equal(new[] { "Auto Track", "Do Not Auto Route" }, new[] { form.AutoTrackBox.Text, form.DoNotAutoRouteBox.Text });
         }
 
         [Fact]
@@ -101,7 +102,7 @@ namespace GimmePorts.Tests
             form.config.TCPBlacklist.Add(50001);
             form.config.UDPBlacklist.Add(50002);
             form.config.ProcessPathsToPersist.Add("/kept/app");
-            form.config.AutoTrack = true;
+            form.AutoTrackBox.Checked = true;
             form.Close();
 
             using Form1 next = new();
@@ -109,7 +110,8 @@ namespace GimmePorts.Tests
             Assert.Equal(new[] { 50001 }, next.config.TCPBlacklist);
             Assert.Equal(new[] { 50002 }, next.config.UDPBlacklist);
             Assert.Equal(new[] { "/kept/app" }, next.config.ProcessPathsToPersist);
-            Assert.True(next.config.AutoTrack);
+            Assert.True(next.AutoTrackBox.Checked);
+            Assert.False(next.DoNotAutoRouteBox.Checked);
         }
 
         [Fact]
@@ -234,6 +236,84 @@ namespace GimmePorts.Tests
             Refresh();
             listener.Stop();
             Assert.True(form.processes[Process.GetCurrentProcess().Id].Watched);
+        }
+
+        [Fact]
+        public void DoubleClickingAPortRowBlacklistsItAndAgainAllowsIt()
+        {
+            Show();
+            Form1.device = router;
+            TcpListener listener = Listen(out int port);
+            Refresh();
+            RegisteredProcess own = form.processes[Process.GetCurrentProcess().Id];
+            own.Watched = true;
+            ListViewItem row = own.TCPListViews[port];
+            row.Selected = true;
+
+            form.PortMappingsList_DoubleClick(form, EventArgs.Empty);
+            Assert.Contains($"Tcp {port}", router.Deleted);
+            Assert.Contains(port, form.config.TCPBlacklist);
+            Assert.Equal(Color.Yellow, row.BackColor);
+
+            form.PortMappingsList_DoubleClick(form, EventArgs.Empty);
+            listener.Stop();
+            Assert.Equal(2, router.Created.Count(request => request == $"Tcp {port}"));
+            Assert.Equal(Color.Green, row.BackColor);
+        }
+
+        [Fact]
+        public void ClickingAColumnHeaderSortsByItAscendingThenDescending()
+        {
+            Show();
+            form.PortMappingsList.Items.AddRange(new ListViewItem[] { new(new[] { "10", "b" }), new(new[] { "9", "c" }), new(new[] { "100", "a" }) });
+            string[] Cells(int column)
+            {
+                return form.PortMappingsList.Items.Cast<ListViewItem>().Select(item => item.SubItems[column].Text).ToArray();
+            }
+
+            form.List_ColumnClick(form.PortMappingsList, new(0));
+            Assert.Equal(new[] { "9", "10", "100" }, Cells(0));
+            form.List_ColumnClick(form.PortMappingsList, new(0));
+            Assert.Equal(new[] { "100", "10", "9" }, Cells(0));
+            form.List_ColumnClick(form.PortMappingsList, new(1));
+            Assert.Equal(new[] { "a", "b", "c" }, Cells(1));
+            form.List_ColumnClick(form.PortMappingsList, new(1));
+            Assert.Equal(new[] { "c", "b", "a" }, Cells(1));
+        }
+
+        [Fact]
+        public void AutoTrackWatchesANewApplicationAndDoNotAutoRouteBlacklistsItsPorts()
+        {
+            Form1.device = router;
+            form.AutoTrackBox.Checked = true;
+            form.DoNotAutoRouteBox.Checked = true;
+            TcpListener listener = Listen(out int port);
+            Refresh();
+            listener.Stop();
+            RegisteredProcess own = form.processes[Process.GetCurrentProcess().Id];
+            Assert.True(own.Watched);
+            Assert.Equal(Color.Yellow, own.TCPListViews[port].BackColor);
+            Assert.DoesNotContain($"Tcp {port}", router.Created);
+        }
+
+        [Fact]
+        public void TheRemainingColumnCountsDownAndAMappingIsRenewedBeforeItsLeaseEnds()
+        {
+            Form1.device = router;
+            form.defaultTTL = 2;
+            TcpListener listener = Listen(out int port);
+            Refresh();
+            RegisteredProcess own = form.processes[Process.GetCurrentProcess().Id];
+            own.Watched = true;
+
+            Refresh();
+            Assert.Equal(2, router.Created.Count(request => request == $"Tcp {port}"));
+            Assert.InRange(double.Parse(own.TCPListViews[port].SubItems[3].Text), 0, 2);
+
+            router.Refuse = true;
+            Refresh();
+            listener.Stop();
+            Assert.Equal("N/A", own.TCPListViews[port].SubItems[3].Text);
         }
     }
 }
