@@ -90,13 +90,6 @@ namespace gimmeports_gui
                         parentForm.monitoredProcesses.Add(this);
                         foreach(int port in TCP)
                         {
-                            // With DoNotAutoRoute on, every port of a newly watched app is
-                            // blacklisted first. The checks below then colour it yellow, and
-                            // RegisterTCP refuses to map it.
-                            if(parentForm.config.DoNotAutoRoute)
-                            {
-                                parentForm.config.TCPBlacklist.Add(port);
-                            }
                             // A port that already has a row is only recoloured, or its mapping is
                             // retried. No second row is created.
                             if (TCPListViews.ContainsKey(port))
@@ -116,6 +109,13 @@ namespace gimmeports_gui
                             }
                             else
                             {
+                                // With DoNotAutoRoute on, every port that gets a new row is
+                                // blacklisted first. RegisterTCP then colours it yellow and refuses
+                                // to map it, until it is allowed.
+                                if(parentForm.config.DoNotAutoRoute)
+                                {
+                                    parentForm.config.TCPBlacklist.Add(port);
+                                }
                                 // Remaining-lifetime column. An expiration 90 s ahead shows as
                                 // roughly "90" as a fractional double string. Ports with no
                                 // recorded mapping show "N/A".
@@ -140,10 +140,6 @@ namespace gimmeports_gui
                         }
                         foreach (int port in UDP)
                         {
-                            if (parentForm.config.DoNotAutoRoute)
-                            {
-                                parentForm.config.UDPBlacklist.Add(port);
-                            }
                             if (UDPListViews.ContainsKey(port))
                             {
                                 if (parentForm.config.UDPBlacklist.Contains(port))
@@ -163,6 +159,10 @@ namespace gimmeports_gui
                             {
                                 // Same as the TCP branch. The item is stored in UDPListViews
                                 // before RegisterUDP indexes it.
+                                if (parentForm.config.DoNotAutoRoute)
+                                {
+                                    parentForm.config.UDPBlacklist.Add(port);
+                                }
                                 Mapping? mapping = Form1.udpMappings.GetValueOrDefault(port);
                                 ListViewItem item = new ListViewItem(new string[] { port.ToString(), "UDP", process.Id.ToString(), mapping is not null ? (mapping.Expiration - DateTime.Now).TotalSeconds.ToString() : "N/A", path }, parentForm.UDPGroup);
                                 item.BackColor = Color.Gray;
@@ -182,9 +182,8 @@ namespace gimmeports_gui
                 { 
                     if (parentForm is not null)
                     {
-                        // Unwatching removes the rows from the list but keeps the TCPListViews and
-                        // UDPListViews entries. A later watch therefore takes the existing-item
-                        // branch instead of creating rows.
+                        // Unwatching removes the rows from the list and forgets them, so a later
+                        // watch lists the ports again.
                         appListItem.Group = parentForm.IgnoredGroup;
                         parentForm.monitoredProcesses.Remove(this);
                         foreach(ListViewItem item in TCPListViews.Values)
@@ -195,6 +194,8 @@ namespace gimmeports_gui
                         {
                             parentForm.PortMappingsList.Items.Remove(item);
                         }
+                        TCPListViews.Clear();
+                        UDPListViews.Clear();
                         foreach (int port in TCP)
                         {
                             // The entry leaves tcpMappings only after the router accepts the
@@ -465,22 +466,22 @@ namespace gimmeports_gui
                         Console.Out.WriteLine("Gimmeports: Deleting Mapping: protocol= {0}, public={1}, private={2}", specificMapping.Protocol, specificMapping.PublicPort, specificMapping.PrivatePort);
                         Form1.device.DeletePortMap(specificMapping);
                         Form1.tcpMappings.Remove(port);
-                        // The row and its TCPListViews entry are removed only after a successful
-                        // router deletion. With no device or no recorded mapping, both remain.
-                        if (parentForm is not null)
-                        {
-                            if (parentForm.PortMappingsList.Items.Contains(TCPListViews[port]))
-                            {
-                                parentForm.PortMappingsList.Items.Remove(TCPListViews[port]);
-                            }
-                            TCPListViews.Remove(port);
-                        }
                     }
                     catch
                     {
                         Console.Out.WriteLine("Gimmeports: Couldn't delete mapping protocol= {0}, public={1}, private={2}", specificMapping.Protocol, specificMapping.PublicPort, specificMapping.PrivatePort);
                     }
 
+                }
+                // The row and its TCPListViews entry go once no mapping for the port remains.
+                // After a failed router deletion, both stay. A process never watched has no row.
+                if (parentForm is not null && !Form1.tcpMappings.ContainsKey(port) && TCPListViews.ContainsKey(port))
+                {
+                    if (parentForm.PortMappingsList.Items.Contains(TCPListViews[port]))
+                    {
+                        parentForm.PortMappingsList.Items.Remove(TCPListViews[port]);
+                    }
+                    TCPListViews.Remove(port);
                 }
                 Dirty = true;
             }
@@ -504,22 +505,22 @@ namespace gimmeports_gui
                         Console.Out.WriteLine("Gimmeports: Deleting Mapping: protocol= {0}, public={1}, private={2}", specificMapping.Protocol, specificMapping.PublicPort, specificMapping.PrivatePort);
                         Form1.device.DeletePortMap(specificMapping);
                         Form1.udpMappings.Remove(port);
-                        // The row and its UDPListViews entry go only after the router deleted the
-                        // mapping. Otherwise they stay.
-                        if (parentForm is not null)
-                        {
-                            if (parentForm.PortMappingsList.Items.Contains(UDPListViews[port]))
-                            {
-                                parentForm.PortMappingsList.Items.Remove(UDPListViews[port]);
-                            }
-                            UDPListViews.Remove(port);
-                        }
                     }
                     catch
                     {
                         Console.Out.WriteLine("Gimmeports: Couldn't delete mapping protocol= {0}, public={1}, private={2}", specificMapping.Protocol, specificMapping.PublicPort, specificMapping.PrivatePort);
                     }
 
+                }
+                // The row and its UDPListViews entry go once no mapping for the port remains.
+                // After a failed router deletion, both stay. A process never watched has no row.
+                if (parentForm is not null && !Form1.udpMappings.ContainsKey(port) && UDPListViews.ContainsKey(port))
+                {
+                    if (parentForm.PortMappingsList.Items.Contains(UDPListViews[port]))
+                    {
+                        parentForm.PortMappingsList.Items.Remove(UDPListViews[port]);
+                    }
+                    UDPListViews.Remove(port);
                 }
                 Dirty = true;
             }

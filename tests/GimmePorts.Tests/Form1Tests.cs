@@ -146,6 +146,26 @@ namespace GimmePorts.Tests
             own.Watched = false;
             Assert.Equal(new[] { "Tcp 50001", "Udp 50002" }, router.Deleted);
             Assert.Empty(form.PortMappingsList.Items);
+
+            own.Watched = true;
+            Assert.Equal(2, form.PortMappingsList.Items.Count);
+        }
+
+        [Fact]
+        public void AClosedPortsRowGoesOnceNoMappingForItRemains()
+        {
+            RegisteredProcess own = Own(50001, 50002);
+            own.Watched = true;
+            own.DelTCP(50001);
+            own.DelUDP(50002);
+            Assert.Empty(form.PortMappingsList.Items);
+
+            Form1.device = router;
+            own.AddTCP(50003);
+            router.Refuse = true;
+            own.DelTCP(50003);
+            Assert.True(Form1.tcpMappings.ContainsKey(50003));
+            Assert.Contains(own.TCPListViews[50003], form.PortMappingsList.Items.Cast<ListViewItem>());
         }
 
         [Fact]
@@ -229,16 +249,6 @@ namespace GimmePorts.Tests
         }
 
         [Fact]
-        public void AnApplicationWhosePathWasKeptIsWatchedWhenFirstListed()
-        {
-            form.config.ProcessPathsToPersist.Add(Process.GetCurrentProcess().MainModule.FileName);
-            TcpListener listener = Listen(out _);
-            Refresh();
-            listener.Stop();
-            Assert.True(form.processes[Process.GetCurrentProcess().Id].Watched);
-        }
-
-        [Fact]
         public void DoubleClickingAPortRowBlacklistsItAndAgainAllowsIt()
         {
             Show();
@@ -282,18 +292,36 @@ namespace GimmePorts.Tests
         }
 
         [Fact]
-        public void AutoTrackWatchesANewApplicationAndDoNotAutoRouteBlacklistsItsPorts()
+        public void AutoTrackWatchesANewApplication()
         {
-            Form1.device = router;
             form.AutoTrackBox.Checked = true;
-            form.DoNotAutoRouteBox.Checked = true;
-            TcpListener listener = Listen(out int port);
+            TcpListener listener = Listen(out _);
             Refresh();
             listener.Stop();
+            Assert.True(form.processes[Process.GetCurrentProcess().Id].Watched);
+        }
+
+        [Fact]
+        public void AKeptPathIsWatchedWhenFirstListedAndDoNotAutoRouteBlacklistsItsNewPortsUntilAllowed()
+        {
+            Form1.device = router;
+            form.config.ProcessPathsToPersist.Add(Process.GetCurrentProcess().MainModule.FileName);
+            form.DoNotAutoRouteBox.Checked = true;
+            TcpListener first = Listen(out int firstPort);
+            Show();
             RegisteredProcess own = form.processes[Process.GetCurrentProcess().Id];
             Assert.True(own.Watched);
-            Assert.Equal(Color.Yellow, own.TCPListViews[port].BackColor);
-            Assert.DoesNotContain($"Tcp {port}", router.Created);
+            Assert.Equal(Color.Yellow, own.TCPListViews[firstPort].BackColor);
+            Assert.DoesNotContain($"Tcp {firstPort}", router.Created);
+
+            own.TCPListViews[firstPort].Selected = true;
+            form.PortMappingsList_DoubleClick(form, EventArgs.Empty);
+            TcpListener second = Listen(out int secondPort);
+            Refresh();
+            first.Stop();
+            second.Stop();
+            Assert.Equal(Color.Green, own.TCPListViews[firstPort].BackColor);
+            Assert.Equal(Color.Yellow, own.TCPListViews[secondPort].BackColor);
         }
 
         [Fact]
