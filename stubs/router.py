@@ -36,6 +36,9 @@ class Control(http.server.BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
+    def refuse(self, code, description):
+        self.answer(500, ENVELOPE.format(FAULT.format(code, description)))
+
     def do_GET(self):
         self.answer(200, DESCRIPTION)
 
@@ -48,17 +51,17 @@ class Control(http.server.BaseHTTPRequestHandler):
             del mappings[old]  # leases that ran out
         if action == "AddPortMapping":
             if key[0] < 1024:
-                return self.answer(500, ENVELOPE.format(FAULT.format(606, "Action not authorized")))
+                return self.refuse(606, "Action not authorized")
             if key in mappings and mappings[key][0] != args["NewInternalClient"]:
-                return self.answer(500, ENVELOPE.format(FAULT.format(718, "ConflictInMappingEntry")))
+                return self.refuse(718, "ConflictInMappingEntry")
             lease = int(args["NewLeaseDuration"])
             mappings[key] = (args["NewInternalClient"], args["NewInternalPort"], args["NewPortMappingDescription"], time.time() + lease if lease else 0)
         elif action == "DeletePortMapping":
             if key not in mappings:
-                return self.answer(500, ENVELOPE.format(FAULT.format(714, "NoSuchEntryInArray")))
+                return self.refuse(714, "NoSuchEntryInArray")
             del mappings[key]
         else:
-            return self.answer(500, ENVELOPE.format(FAULT.format(401, "Invalid Action")))
+            return self.refuse(401, "Invalid Action")
         self.answer(200, ENVELOPE.format(f'<u:{action}Response xmlns:u="{SERVICE}"/>'))
         print(f"router: {action} {key[1]} {key[0]}", flush=True)
         print_table()
