@@ -398,7 +398,7 @@ namespace gimmeports_gui
                 try
                 {
                     Console.Out.WriteLine("Gimmeports: Specific Mapping: protocol= {0}, public={1}, private={2}", mapping.Protocol, mapping.PublicPort, mapping.PrivatePort);
-                    Form1.device.CreatePortMap(mapping);
+                    mapping = Form1.device.CreatePortMap(mapping);
                     Form1.udpMappings.Add(udpPort, mapping);
                     UDPListViews[udpPort].BackColor = Color.Green;
                     return true;
