@@ -215,6 +215,12 @@ namespace gimmeports_gui
                 if (!blacklist.Remove(port))
                 {
                     blacklist.Add(port);
+                }
+                // Yellow when blacklisted, mapped again when allowed; a deletion that then fails
+                // turns the row dark orange.
+                registered.Dirty = true;
+                if (blacklist.Contains(port))
+                {
                     if (tcp)
                     {
                         registered.DeregisterTCP(port);
@@ -224,7 +230,6 @@ namespace gimmeports_gui
                         registered.DeregisterUDP(port);
                     }
                 }
-                registered.Dirty = true;
             }
         }
 

@@ -171,22 +171,27 @@ namespace GimmePorts.Tests
         [Fact]
         public void ARefusedMappingIsRedAndRetriedAndAFailedDeletionIsDarkOrange()
         {
+            Show();
             Form1.device = router;
             router.Refuse = true;
-            RegisteredProcess own = Own(50001, 50002);
+            TcpListener listener = Listen(out int port);
+            Refresh();
+            RegisteredProcess own = form.processes[Process.GetCurrentProcess().Id];
 
             own.Watched = true;
-            Assert.Equal(Color.Red, own.TCPListViews[50001].BackColor);
-            Assert.False(Form1.tcpMappings.ContainsKey(50001));
+            Assert.Equal(Color.Red, own.TCPListViews[port].BackColor);
+            Assert.False(Form1.tcpMappings.ContainsKey(port));
 
             router.Refuse = false;
             own.Dirty = true;
-            Assert.Equal(Color.Green, own.TCPListViews[50001].BackColor);
+            Assert.Equal(Color.Green, own.TCPListViews[port].BackColor);
 
             router.Refuse = true;
-            Assert.False(own.DeregisterTCP(50001));
-            Assert.Equal(Color.DarkOrange, own.TCPListViews[50001].BackColor);
-            Assert.True(Form1.tcpMappings.ContainsKey(50001));
+            own.TCPListViews[port].Selected = true;
+            form.PortMappingsList_DoubleClick(form, EventArgs.Empty);
+            listener.Stop();
+            Assert.Equal(Color.DarkOrange, own.TCPListViews[port].BackColor);
+            Assert.True(Form1.tcpMappings.ContainsKey(port));
         }
 
         [Fact]
