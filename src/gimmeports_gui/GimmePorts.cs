@@ -1,8 +1,3 @@
-using Mono.Nat;
-using System.Management;
-using System.Security.Principal;
-using System.Runtime.Versioning;
-
 namespace gimmeports_gui
 {
     /// <summary>

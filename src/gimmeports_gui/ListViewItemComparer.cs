@@ -1,8 +1,5 @@
 using System.Collections;
-using System.Collections.Generic;
 using System.Windows.Forms;
-using Mono.Nat;
-using System.Text.Json;
 
 namespace gimmeports_gui
 {
