@@ -23,13 +23,12 @@ namespace gimmeports_gui
             // Joining against live processes drops children that exited after the query ran, so
             // every returned id had a Process when listed.
             var processes = Process.GetProcesses();
-            foreach (var matched in processes.Join(moc.Cast<ManagementObject>(),
+            foreach (Process matched in processes.Join(moc.Cast<ManagementObject>(),
                 p => p.Id,
                 mo => (int)(uint)mo["ProcessId"],
-                (p, mo) => new { Process = p }))
+                (p, mo) => p))
             {
-                var processId = matched.Process.Id;
-                result.Add(processId);
+                result.Add(matched.Id);
             }
             return result;
         }
